@@ -1,0 +1,12 @@
+using NLog;
+using NetworkCommsDotNet.Tools;
+
+namespace RailworksProvider
+{
+    class NWLogger : Logger, INetworkCommsDotNetLogger
+    {
+        public void Shutdown()
+        {
+        }
+    }
+}
