@@ -32,33 +32,45 @@ namespace RemoteService
 
         public IPEndPoint Start(int port)
         {
+            var endPoints = new List<EndPoint>();
+            NetworkComms.AppendGlobalConnectionEstablishHandler(connection =>
+            {
+                if (endPoints.Contains(connection.ConnectionInfo.LocalEndPoint))
+                    AppendHandlers(connection);
+            }, true);
             NetworkComms.AppendGlobalConnectionCloseHandler(connection =>
             {
+                if (!endPoints.Contains(connection.ConnectionInfo.LocalEndPoint))
+                    return;
                 lock (clients) clients.Remove(connection);
                 print("Closed " + connection.ConnectionInfo.RemoteEndPoint);
             });
-            NetworkComms.AppendGlobalIncomingPacketHandler<NetworkConnect>("NetworkConnect", OnConnect);
-            foreach (var packetType in new[] { "GP.Message", "GP.UpdateData" })
-                NetworkComms.AppendGlobalIncomingPacketHandler<NetworkEvent>(packetType, (header, connection, e) => print(header.PacketType + " " + e));
-            NetworkComms.AppendGlobalIncomingPacketHandler<NetworkEvent>("GP.RemoveDataRefs", (header, connection, e) =>
-            {
-                print(header.PacketType + " " + e);
-                connection.SendObject("GP.RemoveDataRefsResponse", NetworkEvent.Create(e.EventKey));
-            });
-            NetworkComms.AppendGlobalIncomingPacketHandler<XAircraftEntry>("GP.AddAircraft", (header, connection, aircraft) =>
-                print(header.PacketType + " " + aircraft.Simulation + " '" + aircraft.Name + "'"));
-            NetworkComms.AppendGlobalIncomingPacketHandler<XAircraftEntry>("GP.AircraftChanged", (header, connection, aircraft) =>
-            {
-                print(header.PacketType + " '" + aircraft.Name + "' by " + aircraft.CreatedBy + string.Concat(aircraft.Datarefs.Select(d => " " + d.Name + "=" + d.CurrentValue)));
-                connection.SendObject("GP.AircraftChangedResponse", NetworkEvent.Create(aircraft.Name));
-            });
 
             var udp = Connection.StartListening(ConnectionType.UDP, new IPEndPoint(IPAddress.Loopback, port));
-            var endPoint = (IPEndPoint)udp.LocalListenEndPoint;
-            Connection.StartListening(ConnectionType.TCP, endPoint, true);
+            endPoints.Add(udp.LocalListenEndPoint);
+            endPoints.Add(Connection.StartListening(ConnectionType.TCP, udp.LocalListenEndPoint, true).LocalListenEndPoint);
             PeerDiscovery.DiscoveryPacketName = "SPAD.Next.Discover";
             PeerDiscovery.EnableDiscoverable(PeerDiscovery.DiscoveryMethod.UDPBroadcast);
-            return endPoint;
+            return (IPEndPoint)udp.LocalListenEndPoint;
+        }
+
+        private void AppendHandlers(Connection connection)
+        {
+            connection.AppendIncomingPacketHandler<NetworkConnect>("NetworkConnect", OnConnect);
+            foreach (var packetType in new[] { "GP.Message", "GP.UpdateData" })
+                connection.AppendIncomingPacketHandler<NetworkEvent>(packetType, (header, con, e) => print(header.PacketType + " " + e));
+            connection.AppendIncomingPacketHandler<NetworkEvent>("GP.RemoveDataRefs", (header, con, e) =>
+            {
+                print(header.PacketType + " " + e);
+                con.SendObject("GP.RemoveDataRefsResponse", NetworkEvent.Create(e.EventKey));
+            });
+            connection.AppendIncomingPacketHandler<XAircraftEntry>("GP.AddAircraft", (header, con, aircraft) =>
+                print(header.PacketType + " " + aircraft.Simulation + " '" + aircraft.Name + "'"));
+            connection.AppendIncomingPacketHandler<XAircraftEntry>("GP.AircraftChanged", (header, con, aircraft) =>
+            {
+                print(header.PacketType + " '" + aircraft.Name + "' by " + aircraft.CreatedBy + string.Concat(aircraft.Datarefs.Select(d => " " + d.Name + "=" + d.CurrentValue)));
+                con.SendObject("GP.AircraftChangedResponse", NetworkEvent.Create(aircraft.Name));
+            });
         }
 
         private void OnConnect(PacketHeader header, Connection connection, NetworkConnect request)
