@@ -95,6 +95,11 @@ namespace Loupedeck.SPADPlugin
                     }
                 }
 
+                if (Enum.TryParse(this.pluginConfiguration.Loglevel, true, out LogLevels logLevel))
+                {
+                    PluginLog.LogLevel = logLevel;
+                }
+
                 // Handlers are attached before the connect loop starts, so the first messages
                 // after connecting are not lost.
                 SPADConnectSocket.TextMessageReceived += this.SPADConnectSocket_TextMessageReceived;

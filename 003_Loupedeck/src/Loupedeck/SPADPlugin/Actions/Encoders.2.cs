@@ -1,6 +1,5 @@
 using System;
 
-using SPAD.Interfaces.DataModel;
 using SPAD.Interfaces.Remote;
 
 namespace Loupedeck.SPADPlugin.Actions

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 
-using SPAD.Interfaces.DataModel;
 using SPAD.Interfaces.Remote;
 
 namespace Loupedeck.SPADPlugin.Actions

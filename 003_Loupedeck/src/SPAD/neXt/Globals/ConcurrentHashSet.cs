@@ -51,12 +51,11 @@ namespace SPAD.neXt.Globals
 
         public bool SetEquals(IEnumerable<TElement> other)
         {
-            // Duplicates in other are counted each time, so {a, a} against {a} gives 2 versus 1
-            // and returns false.
+            // Duplicates in other count once, so {a, a} against {a} gives true.
             int otherCount = 0;
             int selfCount = Count;
 
-            foreach (var element in other)
+            foreach (var element in other.Distinct(_internal.Comparer))
             {
                 otherCount++;
                 if (!_internal.ContainsKey(element)) return false;
