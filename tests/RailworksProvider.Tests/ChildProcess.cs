@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Threading;
+using Plugins.Tests;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -18,7 +16,7 @@ namespace RailworksProvider.Tests
         internal static readonly string BinDirectory = AppDomain.CurrentDomain.BaseDirectory;
         internal static readonly string NativeBuild = Path.Combine(FindRoot(BinDirectory), "stubs", "native", "build");
         private readonly Process process;
-        private readonly List<string> lines = new List<string>();
+        private readonly Lines output = new Lines();
 
         public ChildProcess(string program, string arguments, string pluginsFolder = null)
         {
@@ -31,8 +29,8 @@ namespace RailworksProvider.Tests
             };
             info.EnvironmentVariables["LD_LIBRARY_PATH"] = NativeBuild + ":" + pluginsFolder;
             process = new Process { StartInfo = info };
-            process.OutputDataReceived += OnLine;
-            process.ErrorDataReceived += OnLine;
+            process.OutputDataReceived += (sender, e) => output.Add(e.Data);
+            process.ErrorDataReceived += (sender, e) => output.Add(e.Data);
             process.Start();
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
@@ -42,28 +40,9 @@ namespace RailworksProvider.Tests
 
         public void Send(string line) => process.StandardInput.WriteLine(line);
 
-        public string WaitFor(string text, int timeoutMilliseconds = 20000)
-        {
-            var until = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
-            lock (lines)
-            {
-                while (true)
-                {
-                    var line = lines.FirstOrDefault(l => l.Contains(text));
-                    if (line != null)
-                        return line;
-                    var left = until - DateTime.UtcNow;
-                    if (left <= TimeSpan.Zero)
-                        Assert.Fail("'" + text + "' not seen in:\n" + string.Join("\n", lines));
-                    Monitor.Wait(lines, left);
-                }
-            }
-        }
+        public string WaitFor(string text) => output.WaitFor(text);
 
-        public bool Saw(string text)
-        {
-            lock (lines) return lines.Any(l => l.Contains(text));
-        }
+        public bool Saw(string text) => output.Matching(text).Length > 0;
 
         public bool Exited(int timeoutMilliseconds = 10000) => process.WaitForExit(timeoutMilliseconds);
 
@@ -72,17 +51,6 @@ namespace RailworksProvider.Tests
             if (!process.HasExited)
                 process.Kill();
             process.WaitForExit();
-        }
-
-        private void OnLine(object sender, DataReceivedEventArgs e)
-        {
-            if (e.Data == null)
-                return;
-            lock (lines)
-            {
-                lines.Add(e.Data);
-                Monitor.PulseAll(lines);
-            }
         }
 
         private static string FindRoot(string directory)

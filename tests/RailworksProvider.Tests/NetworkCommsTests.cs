@@ -3,13 +3,13 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
-using System.Threading.Tasks;
 using NetworkCommsDotNet;
 using NetworkCommsDotNet.Connections;
 using NetworkCommsDotNet.Connections.TCP;
 using NetworkCommsDotNet.Connections.UDP;
 using NetworkCommsDotNet.Tools;
 using NetworkingDataContracts;
+using Plugins.Tests;
 using Xunit;
 
 namespace RailworksProvider.Tests
@@ -23,8 +23,8 @@ namespace RailworksProvider.Tests
         [Fact]
         public void TcpListenerHandsAPacketOfAnAcceptedConnectionToItsHandler()
         {
-            var received = new TaskCompletionSource<NetworkEvent>();
-            NetworkComms.AppendGlobalIncomingPacketHandler<NetworkEvent>("Test.Tcp", (header, connection, e) => received.TrySetResult(e));
+            var received = new Lines();
+            NetworkComms.AppendGlobalIncomingPacketHandler<NetworkEvent>("Test.Tcp", (header, connection, e) => received.Add(e.EventKey + " " + e.GetData<ulong>("SEQ")));
             var listener = Connection.StartListening(ConnectionType.TCP, AnyLoopbackPort);
             Assert.IsType<TCPConnectionListener>(listener);
 
@@ -33,9 +33,7 @@ namespace RailworksProvider.Tests
             TCPConnection.GetConnection(new ConnectionInfo(listener.LocalListenEndPoint), NetworkComms.DefaultSendReceiveOptions, client, true)
                 .SendObject("Test.Tcp", NetworkEvent.Create("hello").WithData("SEQ", 7UL));
 
-            Assert.True(received.Task.Wait(5000));
-            Assert.Equal("hello", received.Task.Result.EventKey);
-            Assert.Equal(7UL, received.Task.Result.GetData<ulong>("SEQ"));
+            Assert.Equal("hello 7", received.WaitFor("hello"));
         }
 
         [Fact]

@@ -1,7 +1,7 @@
 using System;
-using System.Collections.Concurrent;
 using NetworkCommsDotNet;
 using NetworkingDataContracts;
+using Plugins.Tests;
 using RemoteService;
 using Xunit;
 
@@ -9,7 +9,7 @@ namespace RemoteJoystick.Tests
 {
     public class ServiceProxyTests : IDisposable
     {
-        private readonly BlockingCollection<string> printed = new BlockingCollection<string>();
+        private readonly Lines printed = new Lines();
 
         public void Dispose() => NetworkComms.Shutdown(1000);
 
@@ -21,29 +21,20 @@ namespace RemoteJoystick.Tests
             return new ClientSettings { ServerAddress = "localhost", ServerPort = host.Start(0).Port };
         }
 
-        private void WaitPrinted(string start)
-        {
-            string line;
-            do
-                Assert.True(printed.TryTake(out line, 5000), "'" + start + "' not printed");
-            while (!line.StartsWith(start));
-        }
-
         [Fact]
         public void HostEventsArriveAsRemoteEventsAndCloseEndsTheConnection()
         {
             var proxy = new ServiceProxy(StartHost(ContractConstants.RemoteApiVersion));
-            var events = new BlockingCollection<string>();
+            var events = new Lines();
             proxy.RemoteEventReceived += (sender, eventName) => events.Add(eventName);
             proxy.TryToConnect();
-            WaitPrinted("NetworkConnect RemoteJoystick API " + ContractConstants.RemoteApiVersion);
+            printed.WaitFor("NetworkConnect RemoteJoystick API " + ContractConstants.RemoteApiVersion);
 
             host.Execute("event BUTTON.3.PRESS");
-            Assert.True(events.TryTake(out var received, 5000));
-            Assert.Equal("BUTTON.3.PRESS", received);
+            Assert.Equal("BUTTON.3.PRESS", events.WaitFor("BUTTON"));
 
             proxy.Close();
-            WaitPrinted("Closed 127.0.0.1:");
+            printed.WaitFor("Closed 127.0.0.1:");
         }
 
         [Fact]
