@@ -108,12 +108,12 @@ namespace SPADPlugin.Tests
         }
 
         [Fact]
-        public void UnloadClosesTheSocketAndEndsBothLoops()
+        public async Task UnloadClosesTheSocketAndEndsBothLoops()
         {
             StartConnected();
-            var plugin = Service.Plugin;
+            var unload = Task.Run(Service.Plugin.Unload);
             Service = null;
-            Assert.True(Task.Run(plugin.Unload).Wait(5000));
+            Assert.Same(unload, await Task.WhenAny(unload, Task.Delay(5000)));
             HostPrinted.WaitFor("Disconnected");
         }
     }
