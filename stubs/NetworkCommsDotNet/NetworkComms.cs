@@ -2,7 +2,6 @@
 // the calls that this project's files make: connections, handlers, logging and shutdown.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Threading;
 using NetworkCommsDotNet.Connections;
 using NetworkCommsDotNet.DPSBase;
@@ -17,7 +16,7 @@ namespace NetworkCommsDotNet
 
         private static readonly object syncRoot = new object();
         private static readonly List<Connection> connections = new List<Connection>();
-        private static readonly Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>> globalHandlers = new Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>>();
+        private static readonly PacketHandlers globalHandlers = new PacketHandlers();
         private static ConnectionEstablishShutdownDelegate establishHandlers, establishHandlersSync, closeHandlers;
 
         public static INetworkCommsDotNetLogger Logger { get; private set; }
@@ -46,28 +45,10 @@ namespace NetworkCommsDotNet
         }
 
         public static void AppendGlobalIncomingPacketHandler<T>(string packetTypeStr, PacketHandlerCallBackDelegate<T> handler)
-        {
-            lock (syncRoot)
-            {
-                if (!globalHandlers.TryGetValue(packetTypeStr, out var list))
-                    globalHandlers[packetTypeStr] = list = new List<Action<PacketHeader, Connection, byte[]>>();
-                list.Add((header, connection, data) => handler(header, connection, connection.Options.DataSerializer.DeserialiseDataObject<T>(data)));
-            }
-        }
+            => globalHandlers.Append(packetTypeStr, handler);
 
         internal static bool RunGlobalHandlers(PacketHeader header, Connection connection, byte[] data)
-        {
-            Action<PacketHeader, Connection, byte[]>[] handlers;
-            lock (syncRoot)
-            {
-                if (!globalHandlers.TryGetValue(header.PacketType, out var list))
-                    return false;
-                handlers = list.ToArray();
-            }
-            foreach (var handler in handlers)
-                handler(header, connection, data);
-            return true;
-        }
+            => globalHandlers.Run(header, connection, data);
 
         internal static void ConnectionEstablished(Connection connection)
         {
@@ -119,6 +100,37 @@ namespace NetworkCommsDotNet
             => connection.SendReceiveObject<TSend, TRecv>(typeof(TSend).Name, typeof(TRecv).Name, 10000, sendObject);
     }
 
+    // Handlers by packet type; each reads the packet's object as the type that it was appended with.
+    internal class PacketHandlers
+    {
+        private readonly Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>> handlers = new Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>>();
+
+        public void Append<T>(string packetType, NetworkComms.PacketHandlerCallBackDelegate<T> handler)
+        {
+            lock (handlers)
+            {
+                if (!handlers.TryGetValue(packetType, out var list))
+                    handlers[packetType] = list = new List<Action<PacketHeader, Connection, byte[]>>();
+                list.Add((header, connection, data) => handler(header, connection, connection.Options.DataSerializer.DeserialiseDataObject<T>(data)));
+            }
+        }
+
+        // False when no handler takes the packet's type.
+        public bool Run(PacketHeader header, Connection connection, byte[] data)
+        {
+            Action<PacketHeader, Connection, byte[]>[] matching;
+            lock (handlers)
+            {
+                if (!handlers.TryGetValue(header.PacketType, out var list))
+                    return false;
+                matching = list.ToArray();
+            }
+            foreach (var handler in matching)
+                handler(header, connection, data);
+            return true;
+        }
+    }
+
     public class PacketHeader
     {
         public PacketHeader(string packetType) => PacketType = packetType;
@@ -133,8 +145,6 @@ namespace NetworkCommsDotNet
 
     public enum ApplicationLayerProtocolStatus
     {
-        Undefined,
-        Enabled,
-        Disabled
+        Enabled
     }
 }

@@ -43,11 +43,7 @@ namespace NetworkCommsDotNet.Tools
 
     public enum QueueItemPriority
     {
-        Lowest,
-        BelowNormal,
-        Normal,
-        AboveNormal,
-        Highest
+        Normal
     }
 
     public class CommsThreadPool

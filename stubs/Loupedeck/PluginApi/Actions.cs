@@ -12,7 +12,6 @@ namespace Loupedeck
 
     public enum PluginImageSize
     {
-        Width60,
         Width90
     }
 
@@ -85,12 +84,10 @@ namespace Loupedeck
         {
             DisplayName = displayName ?? GetType().Name;
             Description = description;
-            GroupName = groupName;
         }
 
         public string DisplayName { get; }
         public string Description { get; set; }
-        public string GroupName { get; }
         public IReadOnlyList<string> Parameters => parameters;
 
         public event Action<PluginAction> ImageChanged;

@@ -8,10 +8,8 @@ namespace Loupedeck
 {
     public enum PluginStatus
     {
-        Unknown,
         Normal,
-        Warning,
-        Error
+        Warning
     }
 
     public abstract class Plugin
@@ -45,9 +43,7 @@ namespace Loupedeck
 
     public enum ClientApplicationStatus
     {
-        Unknown,
-        Running,
-        NotRunning
+        Unknown
     }
 
     public abstract class ClientApplication

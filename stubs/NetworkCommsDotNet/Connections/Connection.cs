@@ -30,7 +30,7 @@ namespace NetworkCommsDotNet.Connections
     {
         internal const string SetupPacket = "ConnectionSetup", ClosePacket = "ConnectionClose";
         private static readonly List<ConnectionListenerBase> listeners = new List<ConnectionListenerBase>();
-        private readonly Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>> handlers = new Dictionary<string, List<Action<PacketHeader, Connection, byte[]>>>();
+        private readonly PacketHandlers handlers = new PacketHandlers();
         private readonly Dictionary<string, TaskCompletionSource<byte[]>> expectedReturns = new Dictionary<string, TaskCompletionSource<byte[]>>();
 
         protected Connection(ConnectionInfo connectionInfo, SendReceiveOptions options)
@@ -66,14 +66,7 @@ namespace NetworkCommsDotNet.Connections
         }
 
         public void AppendIncomingPacketHandler<T>(string packetTypeStr, NetworkComms.PacketHandlerCallBackDelegate<T> handler)
-        {
-            lock (handlers)
-            {
-                if (!handlers.TryGetValue(packetTypeStr, out var list))
-                    handlers[packetTypeStr] = list = new List<Action<PacketHeader, Connection, byte[]>>();
-                list.Add((header, connection, data) => handler(header, connection, Options.DataSerializer.DeserialiseDataObject<T>(data)));
-            }
-        }
+            => handlers.Append(packetTypeStr, handler);
 
         public void SendObject<T>(string sendingPacketType, T objectToSend)
         {
@@ -191,20 +184,10 @@ namespace NetworkCommsDotNet.Connections
             }
 
             var header = new PacketHeader(packetType);
-            Action<PacketHeader, Connection, byte[]>[] own = null;
-            lock (handlers)
-            {
-                if (handlers.TryGetValue(packetType, out var list))
-                    own = list.ToArray();
-            }
             try
             {
-                if (own != null)
-                {
-                    foreach (var handler in own)
-                        handler(header, this, data);
-                }
-                else if (!NetworkComms.RunGlobalHandlers(header, this, data) && !NetworkComms.IgnoreUnknownPacketTypes && NetworkComms.LoggingEnabled)
+                if (!handlers.Run(header, this, data) && !NetworkComms.RunGlobalHandlers(header, this, data)
+                    && !NetworkComms.IgnoreUnknownPacketTypes && NetworkComms.LoggingEnabled)
                 {
                     NetworkComms.Logger.Warn("No handler for packet type " + packetType + " from " + ConnectionInfo);
                 }
@@ -257,14 +240,12 @@ namespace NetworkCommsDotNet
             ConnectionType = connectionType;
             RemoteEndPoint = remoteEndPoint;
             LocalEndPoint = localEndPoint;
-            ApplicationLayerProtocol = applicationLayerProtocol;
             ConnectionState = ConnectionState.Establishing;
         }
 
         public ConnectionType ConnectionType { get; internal set; }
         public EndPoint RemoteEndPoint { get; internal set; }
         public EndPoint LocalEndPoint { get; internal set; }
-        public ApplicationLayerProtocolStatus ApplicationLayerProtocol { get; }
         public ConnectionState ConnectionState { get; internal set; }
 
         public override string ToString() => "[" + ConnectionType + "] " + LocalEndPoint + " -> " + RemoteEndPoint;
