@@ -88,12 +88,15 @@ namespace SPADPlugin.Tests
             Host.Execute("image LPDE_1_1 " + image);
             Host.Execute("image EGSD_2_3 " + image);
             Host.Execute("image LPDB_9 " + image);
+            Host.Execute("image LPDE_2_2 " + Path.Combine(AppContext.BaseDirectory, "pages.json"));
             ServicePrinted.WaitFor("LPDE_1_1: image 90x90");
             ServicePrinted.WaitFor("EGSD_2_3: image 90x90");
+            ServicePrinted.WaitFor("LPDE_2_2: no image");
             WaitForLog("WARNING SPAD: LPDB_9: No registered class");
+            WaitForLog("WARNING SPAD: GetButtonImage Create failed for LPDE_2_2");
 
             Host.Execute("drop");
-            ServicePrinted.WaitFor(": no image", 18);
+            ServicePrinted.WaitFor(": no image", 19);
             Assert.Contains("EGSD_2_3: no image", ServicePrinted.Matching("EGSD_2_3"));
         }
 
