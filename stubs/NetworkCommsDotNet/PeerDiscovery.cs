@@ -35,9 +35,9 @@ namespace NetworkCommsDotNet
         {
             for (int port = DiscoveryPort; port < DiscoveryPort + DiscoveryPortCount && discoverableSocket == null; port++)
             {
+                var socket = new UdpClient(AddressFamily.InterNetwork);
                 try
                 {
-                    var socket = new UdpClient(AddressFamily.InterNetwork);
                     // Each discoverable process holds a port of its own, so that a request reaches every one.
                     socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                     socket.Client.Bind(new IPEndPoint(IPAddress.Loopback, port));
@@ -45,6 +45,7 @@ namespace NetworkCommsDotNet
                 }
                 catch (SocketException)
                 {
+                    socket.Close();
                 }
             }
             if (discoverableSocket == null)
