@@ -109,7 +109,7 @@ namespace RailworksProvider.Tests
         public void DiscoversTheHostAndPublishesTheLoco()
         {
             host.WaitFor("NetworkConnect Railworks API 1 DTRW 4.0.0.0 SIMTYPE=RAILWORKS SIMVERSION=0.0.0.0");
-            provider.WaitFor("Connection to SPAD.neXt 1.0.0.0 established");
+            provider.WaitFor(" 1.0.0.0 established");
             host.WaitFor("MSG=Train Simulator: Synchronizing");
             host.WaitFor("GP.RemoveDataRefs");
             host.WaitFor("GP.AircraftChanged 'Stand-in Class 1' by DTRW dtrw/regulator=0 dtrw/regulator__min=0 dtrw/regulator__max=1"

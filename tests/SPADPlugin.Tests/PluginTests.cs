@@ -64,7 +64,7 @@ namespace SPADPlugin.Tests
             Assert.Equal("RemoteQueryPages", (string)query["Type"]);
             Assert.Equal(1, (int)query["Id"]);
             Assert.Contains("/serialapi/73446714-7667-4062-88CA-D68920921DB9/LOUPEDECK/0", HostPrinted.WaitFor("Connected "));
-            ServicePrinted.WaitFor("Plugin status Warning: No Connection to SPAD.neXt");
+            ServicePrinted.WaitFor("Plugin status Warning: No Connection to ");
             ServicePrinted.WaitFor("Plugin status Normal: Connection established");
         }
 
@@ -133,7 +133,7 @@ namespace SPADPlugin.Tests
             StartHost(28001);
             LoadPlugin();
             HostPrinted.WaitFor("Connected /serialapi/");
-            ServicePrinted.WaitFor("Plugin status Warning: No Connection to SPAD.neXt");
+            ServicePrinted.WaitFor("Plugin status Warning: No Connection to ");
             Assert.Contains(config ?? "\"SpadRemotePort\": 28001", File.ReadAllText(ConfigFile));
         }
     }

@@ -8,7 +8,7 @@ namespace Loupedeck.SPADPlugin
     using System.Threading.Tasks;
 
     /// <summary>
-    /// Text WebSocket to SPAD.neXt. Each ConnectAsync opens a new socket, so a lost connection can be
+    /// Text WebSocket to the host application. Each ConnectAsync opens a new socket, so a lost connection can be
     /// made again; a message split over frames is raised whole.
     /// </summary>
     public class WsClient : IDisposable
