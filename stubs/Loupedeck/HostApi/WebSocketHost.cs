@@ -41,6 +41,11 @@ namespace HostApi
         public void Stop()
         {
             listener.Stop();
+            Drop();
+        }
+
+        private void Drop()
+        {
             socket?.Abort();
             connection?.Abort();
         }
@@ -127,8 +132,7 @@ namespace HostApi
                         Send(new RemoteAction(null, words[1]));
                         break;
                     case "drop":
-                        socket?.Abort();
-                        connection?.Abort();
+                        Drop();
                         break;
                     case "quit":
                         return false;
