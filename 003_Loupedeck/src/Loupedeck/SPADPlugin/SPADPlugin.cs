@@ -232,7 +232,7 @@ namespace Loupedeck.SPADPlugin
             public Loupedeck.SPADPlugin.Actions.ISPADImageAction ImageActionCallback { get; set; }
         }
 
-        private static Dictionary<string, ImageRegistration> _ButtonImageMap = new Dictionary<string, ImageRegistration>();
+        private static ConcurrentDictionary<string, ImageRegistration> _ButtonImageMap = new ConcurrentDictionary<string, ImageRegistration>();
 
         internal static void RegisterImageMap(string tag, string handlerActionClass, bool isAdjustmentEncoder, Loupedeck.SPADPlugin.Actions.ISPADImageAction action)
         {
