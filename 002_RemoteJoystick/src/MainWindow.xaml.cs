@@ -224,6 +224,7 @@ namespace RemoteJoystick
             {
                 // A failure while creating the proxy or on the first connect attempt is shown in a
                 // message box and sets the status to ERROR.
+                SpadNextService?.Close();
                 SpadNextService = new ServiceProxy(Settings);
                 SpadNextService.RemoteEventReceived += SpadNextService_RemoteEventReceived;
                 SpadNextService.TryToConnect();
