@@ -121,8 +121,9 @@ namespace RailworksProvider
 
                 provider = new RailworksProvider();
             }
-            catch
+            catch (Exception ex)
             {
+                logger.Error("Startup failed: " + ex.ToString());
             }
             Console.ReadLine();
             ShutDown();

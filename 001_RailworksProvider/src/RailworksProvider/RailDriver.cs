@@ -89,6 +89,7 @@ namespace RailworksProvider
             {
                 RailDriverImpl.SetRailDriverConnected(false);
                 _FreeLibrary(railDriverDll);
+                railDriverDll = IntPtr.Zero;
                 logger.Info("RailDriver64 unloaded");
             }
         }

@@ -252,7 +252,7 @@ namespace RailworksProvider
 
         bool CheckConnection()
         {
-            return serverConnection != null && serverConnection.ConnectionInfo.ConnectionState == ConnectionState.Established;
+            return serverConnection?.ConnectionInfo.ConnectionState == ConnectionState.Established;
         }
     }
 }

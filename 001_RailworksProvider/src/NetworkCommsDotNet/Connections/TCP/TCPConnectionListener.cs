@@ -184,8 +184,8 @@ namespace NetworkCommsDotNet.Connections.TCP
             }
             finally
             {
-                //Regardless of what happens we open up the listener again for another connection
-                listenerInstance.BeginAcceptTcpClient(new AsyncCallback(TCPConnectionReceivedAsync), null);
+                //Regardless of what happens we open up the listener again for another connection, unless it has been stopped
+                if (IsListening) listenerInstance.BeginAcceptTcpClient(new AsyncCallback(TCPConnectionReceivedAsync), null);
             }
         }
     }
