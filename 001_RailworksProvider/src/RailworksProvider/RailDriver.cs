@@ -158,13 +158,12 @@ namespace RailworksProvider
             var ctrlArray = controllerList.Split(new string[] { "::" }, StringSplitOptions.None);
             Data.Clear();
             logger.Debug(controllerList);
-            for (int quad = 0; quad < ctrlArray.Length; quad++)
+            for (int id = 0; id < ctrlArray.Length; id++)
             {
-                var id = quad;
                 var dt = new RailWorksData()
                 {
                     ID = id,
-                    Name = ctrlArray[quad].Trim(),
+                    Name = ctrlArray[id].Trim(),
                 };
                 dt.DataName = ("dtrw/" + dt.Name).ToLowerInvariant();
 

@@ -23,7 +23,7 @@ namespace RailworksProvider
         AutoResetEvent stopEvent = new AutoResetEvent(false);
         Thread workerThread;
         Connection serverConnection;
-        int WaitInterall = 100;
+        int WaitInterval = 100;
         DateTime NextDiscoverAttempt = DateTime.Now.AddSeconds(60);
         bool Process;
         UInt64 sequence;
@@ -137,7 +137,7 @@ namespace RailworksProvider
         void ThreadWorker()
         {
 
-            while (!stopEvent.WaitOne(WaitInterall))
+            while (!stopEvent.WaitOne(WaitInterval))
             {
                 if (!RailDriver.IsConnected)
                 {
@@ -147,12 +147,12 @@ namespace RailworksProvider
                         IsConnected = false;
                         SendStatus("Connection to Train Simulator lost");
                     }
-                    WaitInterall = 15000;
+                    WaitInterval = 15000;
                     continue;
                 }
                 if (!IsConnected)
                 {
-                    WaitInterall = Process ? 100 : 1000;
+                    WaitInterval = Process ? 100 : 1000;
 
                     IsConnected = true;
                     SendStatus("Train Simulator: Synchronizing");
@@ -200,7 +200,7 @@ namespace RailworksProvider
                     }
                 }
 
-                WaitInterall = 100;
+                WaitInterval = 100;
             }
         }
 
