@@ -65,7 +65,6 @@ namespace RemoteJoystick
 
             string logDirectory = LogDirectory;
             Directory.CreateDirectory(logDirectory);
-            var existingfiles = Directory.EnumerateFiles(logDirectory, "*.log");
             // Rotation runs oldest first. It drops .20, then moves 19 down to 0 each up one slot,
             // so every target name is already free. A missing file makes Move throw, which is
             // ignored. Afterwards the previous run's log is .log.0 and at most 21 old logs remain.
@@ -114,7 +113,7 @@ namespace RemoteJoystick
 
             logger.Info(">>> START {0}", Assembly.GetEntryAssembly().FullName);
             // Records whether the built-in or the file setup is active, together with the version.
-            logger.Info("Using {0} configuration {1}", uselocal ? "Builtin" : "Configfile", AppVersion.ToString());
+            logger.Info("Using {0} configuration {1}", uselocal ? "Builtin" : "Configfile", AppVersion);
         }
     }
 }

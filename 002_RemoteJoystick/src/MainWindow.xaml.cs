@@ -148,9 +148,9 @@ namespace RemoteJoystick
             // the list box.
             this.Dispatcher.Invoke(() =>
             {
-                listLog.Add($"{msg}");
+                listLog.Add(msg);
             });
-            logger.Info($"{msg}");
+            logger.Info(msg);
         }
 
 
