@@ -22,7 +22,7 @@ namespace Loupedeck.SPADPlugin.Actions
         {
             this.EncoderID = name;
 
-            this.Description = $"{(x == 1 ? "Left" : "Right")} Encoder {y.ToString()}";
+            this.Description = $"{(x == 1 ? "Left" : "Right")} Encoder {y}";
 
             SPADPlugin.RegisterImageMap(name, this.GetType().FullName, true, this);
 

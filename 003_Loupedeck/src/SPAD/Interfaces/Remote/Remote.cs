@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Runtime.InteropServices;
-using System.Threading;
 
 namespace SPAD.Interfaces.Remote
 {
